@@ -1,6 +1,3 @@
-using ModuleShared;
-using StorePlugin;
-
 namespace StorePlugin.Tests
 {
     public class PluginMainTests
@@ -8,11 +5,10 @@ namespace StorePlugin.Tests
         [Fact]
         public async Task StartsBothStoresAndListsHangarCategories()
         {
-            string instance = Directory.CreateTempSubdirectory("storeplugin-").FullName;
-            var plugin = new PluginMain(new ApplicationWrapper(instance), new RunningTasksManager(), new JsonDataStoreProvider(instance));
+            var instance = new Instance();
 
-            Assert.Equal(["Modrinth", "Hangar"], plugin.Stores.Select(s => s.Name));
-            var categories = (await plugin.Stores[1].GetCategories(null!)).ToList();
+            Assert.Equal(["Modrinth", "Hangar"], instance.Plugin.Stores.Select(s => s.Name));
+            var categories = (await instance.Hangar.GetCategories(null!)).ToList();
             Assert.Equal(12, categories.Count);
             Assert.Equal(["Popular Plugins", "Installed Plugins"], categories.Take(2).Select(c => c.Name));
         }

@@ -24,7 +24,7 @@ namespace StorePlugin.Stores
         private const string ModsDir = "mods";
         private const string DisabledModsDir = "mods.disabled";
 
-        private static readonly string ApiBase = "https://api.modrinth.com/v2";
+        private static readonly string ApiBase = Environment.GetEnvironmentVariable("MODRINTH_API_BASE") ?? "https://api.modrinth.com/v2";
         private static readonly string[] ExcludedProjectTypes = new[] { "modpack", "resourcepack", "shader", "datapack" };
         private static readonly string[] SupportedFilterKeys = new[] { "GameVersions", "ModLoaders", "Type" };
 
@@ -206,6 +206,8 @@ namespace StorePlugin.Stores
                     entries.Add(entry);
                 }
             });
+            // Parallel fetches end in any order: keep the service's order (e.g. most downloaded first)
+            entries = entries.OrderBy(e => result.Hits.FindIndex(p => p.ProjectId == e.Id)).ToList();
             return entries;
         }
 
@@ -304,6 +306,7 @@ namespace StorePlugin.Stores
             }
 
             var entryResult = new ModrinthEntry(project, versions.OrderByDescending(v => v.DatePublished).FirstOrDefault());
+            PopulateInstallInfo(entryResult);
             EntryCache.Add(id, entryResult);
             return entryResult;
         }
@@ -379,7 +382,7 @@ namespace StorePlugin.Stores
             }
 
             // Check if plugin is already installed
-            if (FindInstalledItem(entry.Id) is not null)
+            if (installingSet.Count > 0 && FindInstalledItem(entry.Id) is not null)
             {
                 return ActionResult.Success;
             }
@@ -517,6 +520,12 @@ namespace StorePlugin.Stores
             if (OperatingSystem.IsWindows())
             {
                 File.SetAttributes(tempPath, FileAttributes.Temporary);
+            }
+
+            // Updating: the installed version's files and record make way for the new one
+            if (FindInstalledItem(entry.Id) is not null && await DeleteEntry(entry.Id, cancellationToken) is { Status: false } removal)
+            {
+                return removal;
             }
 
             string installDirName = GetInstallDirName(entry.Project.ProjectType, filters, entry.Project);

@@ -6,7 +6,7 @@ namespace StorePlugin.Stores
 {
     internal partial class PaperHangarStore : StoreBase
     {
-        private static readonly string ApiBase = "https://hangar.papermc.io/api/v1";
+        private static readonly string ApiBase = Environment.GetEnvironmentVariable("HANGAR_API_BASE") ?? "https://hangar.papermc.io/api/v1";
         private const string PopularMetaCategory = "__POPULAR__";
         private const string InstalledMetaCategory = "__INSTALLED__";
         private const string PluginsDir = "plugins";
@@ -209,6 +209,8 @@ namespace StorePlugin.Stores
                 }
             );
 
+            // Parallel fetches end in any order: keep the service's order (e.g. most downloaded first)
+            entries = entries.OrderBy(e => result.Result.FindIndex(p => p.ProjectKey == e.Id)).ToList();
             return entries;
         }
 
@@ -288,6 +290,7 @@ namespace StorePlugin.Stores
             }
 
             entry = new PaperHangarEntry(project, versionResult.Result[0]);
+            PopulateInstallInfo(entry);
             EntryCache.Add(id, entry);
             return entry;
         }
@@ -451,6 +454,8 @@ namespace StorePlugin.Stores
             }
             BeforeInstallEntry?.Invoke(entry, new ModuleShared.EventArgs<IStoreEntry>(entry));
             if (OperatingSystem.IsWindows()) File.SetAttributes(tempPath, FileAttributes.Temporary);
+            // Updating: the installed version's files and record make way for the new one
+            if (FindInstalledItem(entry.Id) is not null && await DeleteEntry(entry.Id) is { Status: false } removal) return removal;
             var InstalledFiles = new List<string>();
             if (ext.Equals(".zip", StringComparison.OrdinalIgnoreCase))
             {
