@@ -3,12 +3,7 @@
 using ModuleShared;
 using StorePlugin;
 
-const string Usage = """
-    commands (STORE: Modrinth or Hangar; FILTERS: Key=Value words, e.g. GameVersions=1.20.1 ModLoaders=paper or Platform=VELOCITY):
-      stores | categories STORE | browse STORE CATEGORY [TYPE] [FILTERS] | search STORE TERM [FILTERS]
-      filters STORE [KEY [FILTERS]] | show STORE ID | install STORE ID [FILTERS]
-      uninstall STORE ID | disable STORE ID | enable STORE ID | quit
-    """;
+const string Usage = "usage: stores | categories STORE | browse STORE CATEGORY [TYPE] [FILTERS] | search STORE TERM [FILTERS] | filters STORE [KEY [FILTERS]] | show|install|uninstall|disable|enable STORE ID | quit  (STORE: Modrinth or Hangar; FILTERS: Key=Value words)";
 
 if (args.Length != 1)
 {
