@@ -74,8 +74,9 @@ namespace StorePlugin.Tests
         }
 
         [Fact]
-        public async Task InstallsTheNewestJarIntoPlugins()
+        public async Task InstallsTheNewestJarIntoPluginsAfterASearchFoundIt()
         {
+            await Store.Search(null!, "shop");
             var task = await Install(Store, "P1shopkp");
 
             Assert.Equal(("Installing ShopKeeper...", TaskState.Completed), (task.Name, task.State));
