@@ -4,7 +4,7 @@ namespace StoreApis
     public record HangarCatalogue(List<HangarProject> Projects);
 
     /// <summary>A project; an external one's downloads are links to a web page.</summary>
-    public record HangarProject(string Name, string Owner, string Slug, string Category, string Description, int Downloads, int Stars, List<HangarVersion> Versions, bool External = false);
+    public record HangarProject(string Name, string Slug, string Category, string Description, int Downloads, int Stars, List<HangarVersion> Versions, bool External = false);
 
     /// <summary>A version: the platforms it has a download for, each with the platform versions it runs on.</summary>
     public record HangarVersion(string Name, DateTime CreatedAt, Dictionary<string, List<string>> PlatformDependencies)
@@ -72,11 +72,11 @@ namespace StoreApis
             HangarProject? FindProject(string slug) => catalogue.Projects.FirstOrDefault(p => p.Slug.Equals(slug, StringComparison.OrdinalIgnoreCase));
         }
 
-        private static object Project(HangarProject project) => new { name = project.Name, @namespace = new { owner = project.Owner, slug = project.Slug } };
+        private static object Project(HangarProject project) => new { name = project.Name, @namespace = new { slug = project.Slug } };
 
         private static object Page<T>(List<T> items, int? limit, int? offset) => new
         {
-            pagination = new { limit = limit ?? 25, offset = offset ?? 0, count = items.Count },
+            pagination = new { count = items.Count },
             result = items.Skip(offset ?? 0).Take(limit ?? 25),
         };
     }

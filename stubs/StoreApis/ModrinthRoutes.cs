@@ -40,8 +40,6 @@ namespace StoreApis
                 return new
                 {
                     hits = hits.Skip(offset ?? 0).Take(limit ?? 10).Select(p => new { project_id = p.Id, title = p.Title, project_type = p.ProjectType, categories = p.Categories.Concat(p.Loaders) }),
-                    offset = offset ?? 0,
-                    limit = limit ?? 10,
                     total_hits = hits.Count,
                 };
             });
@@ -108,7 +106,6 @@ namespace StoreApis
         private static object Version(ModrinthProject project, ModrinthVersion version, HttpRequest request) => new
         {
             id = version.Id,
-            project_id = project.Id,
             version_number = version.VersionNumber,
             date_published = version.DatePublished,
             dependencies = version.Requires.Select(id => new { project_id = id, dependency_type = "required" }),

@@ -44,9 +44,6 @@ namespace StorePlugin.Stores
 
     internal class HangarNamespace
     {
-        [JsonProperty("owner")]
-        public string Owner { get; set; } = "";
-
         [JsonProperty("slug")]
         public string Slug { get; set; } = "";
     }

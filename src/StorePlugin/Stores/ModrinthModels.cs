@@ -24,9 +24,6 @@ namespace StorePlugin.Stores
         [JsonProperty("id")]
         private string Id { set => ProjectId = value; }
 
-        [JsonProperty("slug")]
-        public string Slug { get; set; } = "";
-
         [JsonProperty("title")]
         public string Title { get; set; } = "";
 
