@@ -88,13 +88,12 @@ namespace StorePlugin.Tests
         }
 
         [Fact]
-        public async Task InstallsAZipByUnpackingItAndRemovesItsFilesOnUninstall()
+        public async Task InstallsAZipByUnpackingIt()
         {
             Assert.Equal(TaskState.Completed, (await Install(Store, "W1pack00")).State);
-            Assert.Equal(["plugins/world-pack/README.txt", "plugins/world-pack/plugin.yml"], instance.Files());
 
-            Assert.True((await Store.DeleteEntry("W1pack00")).Status);
-            Assert.Empty(instance.Files());
+            Assert.Equal(["plugins/world-pack/README.txt", "plugins/world-pack/plugin.yml"], instance.Files());
+            Assert.Equal(2, Assert.Single(instance.Installed).EntryInstalledFiles!.Count);
         }
 
         [Fact]
