@@ -531,7 +531,7 @@ namespace StorePlugin.Stores
             string installDirName = GetInstallDirName(entry.Project.ProjectType, filters, entry.Project);
             string installDir = Path.Combine(App.BaseDirectory, installDirName);
 
-            List<string> InstalledFiles = new();
+            List<string> installedFiles = new();
             if (ext.Equals(".zip", StringComparison.OrdinalIgnoreCase))
             {
                 // create the directory if it doesnt exist
@@ -550,7 +550,7 @@ namespace StorePlugin.Stores
                         false,
                         null,
                         extracted);
-                    InstalledFiles.AddRange(extracted.Select(path => Path.Combine(installDirName, path)));
+                    installedFiles.AddRange(extracted.Select(path => Path.Combine(installDirName, path)));
                 }
                 catch (Exception ex)
                 {
@@ -567,7 +567,7 @@ namespace StorePlugin.Stores
                 {
                     _ = Directory.CreateDirectory(destPath);
                     File.Move(tempPath, destinationFile, overwrite: true);
-                    InstalledFiles.Add(Path.Combine(installDirName, fname));
+                    installedFiles.Add(Path.Combine(installDirName, fname));
                     if (OperatingSystem.IsWindows())
                     {
                         File.SetAttributes(destinationFile, FileAttributes.Normal);
@@ -591,7 +591,7 @@ namespace StorePlugin.Stores
                 StoreName = "ModrinthStore",
                 InstalledOn = DateTime.UtcNow,
                 InstalledVersion = entry.Version,
-                EntryInstalledFiles = InstalledFiles,
+                EntryInstalledFiles = installedFiles,
             };
 
             _ = datastore.Add(installEntry);
@@ -604,13 +604,13 @@ namespace StorePlugin.Stores
 
         public override Task SetEntryDisabled(string id, bool disabled, CancellationToken cancellationToken = default)
         {
-            InstalledItem? cfg = FindInstalledItem(id);
-            if (cfg is null)
+            InstalledItem? installedItem = FindInstalledItem(id);
+            if (installedItem is null)
             {
                 return Task.FromResult(ActionResult.FailureReason($"Entry {id} is not installed."));
             }
 
-            if (cfg.Disabled == disabled)
+            if (installedItem.Disabled == disabled)
             {
                 return Task.FromResult(ActionResult.Success);
             }
@@ -622,7 +622,7 @@ namespace StorePlugin.Stores
             string enabledDir = Path.Combine(App.BaseDirectory, enabledDirName);
             string disabledDir = Path.Combine(App.BaseDirectory, disabledDirName);
 
-            cfg.Disabled = disabled;
+            installedItem.Disabled = disabled;
 
             if (disabled)
             {
@@ -631,7 +631,7 @@ namespace StorePlugin.Stores
                 {
                     _ = Directory.CreateDirectory(disabledDir);
                 }
-                foreach (string file in cfg.EntryInstalledFiles ?? new List<string>())
+                foreach (string file in installedItem.EntryInstalledFiles ?? new List<string>())
                 {
                     string sourcePath = file.IndexOfAny(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }) >= 0
                         ? Path.Combine(App.BaseDirectory, file)
@@ -650,7 +650,7 @@ namespace StorePlugin.Stores
                 {
                     _ = Directory.CreateDirectory(enabledDir);
                 }
-                foreach (string file in cfg.EntryInstalledFiles ?? new List<string>())
+                foreach (string file in installedItem.EntryInstalledFiles ?? new List<string>())
                 {
                     string sourcePath = file.IndexOfAny(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }) >= 0
                         ? Path.Combine(App.BaseDirectory, file)
@@ -663,7 +663,7 @@ namespace StorePlugin.Stores
                 }
             }
 
-            _ = datastore.Update(cfg);
+            _ = datastore.Update(installedItem);
             return Task.CompletedTask;
         }
 

@@ -185,10 +185,10 @@ namespace StorePlugin.Stores
                 async (project, loopCancellationToken) =>
                 {
                     var cacheKey = GetEntryCacheKey(project.ProjectKey, platform, platformVersion);
-                    if (EntryCache.TryGetValue(cacheKey, out var entry1))
+                    if (EntryCache.TryGetValue(cacheKey, out var cachedEntry))
                     {
-                        PopulateInstallInfo(entry1);
-                        lock (entries) { entries.Add(entry1); }
+                        PopulateInstallInfo(cachedEntry);
+                        lock (entries) { entries.Add(cachedEntry); }
                         return;
                     }
 
@@ -456,7 +456,7 @@ namespace StorePlugin.Stores
             if (OperatingSystem.IsWindows()) File.SetAttributes(tempPath, FileAttributes.Temporary);
             // Updating: the installed version's files and record make way for the new one
             if (FindInstalledItem(entry.Id) is not null && await DeleteEntry(entry.Id) is { Status: false } removal) return removal;
-            var InstalledFiles = new List<string>();
+            var installedFiles = new List<string>();
             if (ext.Equals(".zip", StringComparison.OrdinalIgnoreCase))
             {
                 string pluginsDir = Path.Combine(App.BaseDirectory, PluginsDir);
@@ -467,7 +467,7 @@ namespace StorePlugin.Stores
                     await Utilities.ExtractZipArchiveAsync(tempPath, pluginsDir,
                         purgeTargetDirectory: null, subdirectoryName: null, ignoredFiles: null,
                         throwOnError: true, deleteArchiveWhenDone: false, null, extractedRelativePaths: extracted);
-                    InstalledFiles.AddRange(extracted);
+                    installedFiles.AddRange(extracted);
                 }
                 catch (Exception e)
                 {
@@ -483,7 +483,7 @@ namespace StorePlugin.Stores
                 {
                     Directory.CreateDirectory(pluginsDir);
                     File.Move(tempPath, targetPath, overwrite: true);
-                    InstalledFiles.Add(fname);
+                    installedFiles.Add(fname);
                     if (OperatingSystem.IsWindows()) File.SetAttributes(targetPath, FileAttributes.Normal);
                 }
                 catch (Exception e)
@@ -504,7 +504,7 @@ namespace StorePlugin.Stores
                 StoreName = "PaperHangarStore",
                 InstalledOn = DateTime.UtcNow,
                 InstalledVersion = entry.Version,
-                EntryInstalledFiles = InstalledFiles
+                EntryInstalledFiles = installedFiles
             };
             datastore!.Add(installedItem);
             File.Delete(tempPath);
