@@ -504,7 +504,7 @@ namespace StorePlugin.Stores
 
             if (string.IsNullOrWhiteSpace(ext) || !ext.StartsWith('.'))
             {
-                string fileNameSlug = pluginNameSanitizer().Replace(entry.Name, "_");
+                string fileNameSlug = PluginNameSanitizer().Replace(entry.Name, "_");
                 ext = extension;
                 fname = $"{fileNameSlug}{ext}";
             }
@@ -943,7 +943,7 @@ namespace StorePlugin.Stores
         }
 
         [GeneratedRegex("[^a-zA-Z0-9_\\-]")]
-        private static partial Regex pluginNameSanitizer();
+        private static partial Regex PluginNameSanitizer();
 
         #endregion
     }

@@ -33,7 +33,7 @@ namespace StorePlugin.Stores
         public override bool CanEnableDisable => true;
         public override bool Unavailable => false;
 
-        private static readonly IEnumerable<IStoreCategory> paperHangarCategories = new List<IStoreCategory>
+        private static readonly IEnumerable<IStoreCategory> PaperHangarCategories = new List<IStoreCategory>
         {
             new ModuleShared.StoreCategoryVM("Popular Plugins", PopularMetaCategory, "", "trophy", "", "", "Frequently downloaded plugins"),
             new ModuleShared.StoreCategoryVM("Installed Plugins", InstalledMetaCategory, "", "hard_drive_2", "", "", "Plugins installed on this server"),
@@ -169,7 +169,7 @@ namespace StorePlugin.Stores
 
         public override Task<IEnumerable<IStoreCategory>> GetCategories(IStoreEntryType entryType, int page = 0, int pageSize = 50, CancellationToken cancellationToken = default)
         {
-            return Task.FromResult(paperHangarCategories);
+            return Task.FromResult(PaperHangarCategories);
         }
 
         private async Task<List<IStoreEntry>> ConvertResultToEntries(HangarResult<HangarProject>? result, Dictionary<string, string>? filters = null, CancellationToken cancellationToken = default)
@@ -443,7 +443,7 @@ namespace StorePlugin.Stores
             var ext = Path.GetExtension(url);
             var fname = Path.GetFileName(url);
             if (string.IsNullOrWhiteSpace(ext) || !ext.StartsWith('.')) {
-                var safeName = pluginNameSanitizer().Replace(entry.Name, "_");
+                var safeName = PluginNameSanitizer().Replace(entry.Name, "_");
                 ext = newExtension;
                 fname = safeName + ext;
             }
@@ -588,6 +588,6 @@ namespace StorePlugin.Stores
         }
 
         [GeneratedRegex("[^a-zA-Z0-9_\\-]")]
-        private static partial Regex pluginNameSanitizer();
+        private static partial Regex PluginNameSanitizer();
     }
 }
