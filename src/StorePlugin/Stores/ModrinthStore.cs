@@ -48,7 +48,7 @@ namespace StorePlugin.Stores
         public override bool CanEnableDisable => false;
         public override bool Unavailable => false;
 
-        // Note: manual category caching: result and timeout an be inconsistent otherwise
+        // Note: manual category caching: result and timeout can be inconsistent otherwise
         private async Task<IEnumerable<IStoreCategory>> GetModrinthCategories(CancellationToken cancellationToken = default)
         {
 
@@ -881,7 +881,7 @@ namespace StorePlugin.Stores
                 {
                     string content = await response.Content.ReadAsStringAsync();
                     List<string>? types = JsonConvert.DeserializeObject<List<string>>(content);
-                    var typeList = types?.Where(v => !ExcludedProjectTypes.Contains(v)).OrderBy(v => v).Select(v => v).ToList()
+                    var typeList = types?.Where(v => !ExcludedProjectTypes.Contains(v)).OrderBy(v => v).ToList()
                     ?? new List<string> { "Error" };
                     OptionsCache.Add("ProjectTypes", typeList);
                     return typeList;

@@ -163,7 +163,7 @@ namespace StorePlugin.Stores
                 }
             }
 
-            datastore!.Delete(installedItem);
+            datastore.Delete(installedItem);
             return Task.FromResult(ActionResult.Success);
         }
 
@@ -349,7 +349,7 @@ namespace StorePlugin.Stores
             var iEntry = await GetEntry(id);
             if (iEntry is not PaperHangarEntry entry) return RunningTask.FailureReason($"No such entry with id {id}");
             string taskName = entry.IsInstalled ? $"Updating {entry.Name}..." : $"Installing {entry.Name}...";
-            return RunningTasks!.CreateTask(taskName).RunAsync(async task =>
+            return RunningTasks.CreateTask(taskName).RunAsync(async task =>
             {
                 try
                 {
@@ -382,7 +382,7 @@ namespace StorePlugin.Stores
             var entry = await GetEntryWithFilters(id, filters) ?? await GetEntry(id) as PaperHangarEntry;
             if (entry == null) return RunningTask.FailureReason($"No such entry with id {id}");
             string taskName = entry.IsInstalled ? $"Updating {entry.Name}..." : $"Installing {entry.Name}...";
-            return RunningTasks!.CreateTask(taskName).RunAsync(async task =>
+            return RunningTasks.CreateTask(taskName).RunAsync(async task =>
             {
                 try
                 {
@@ -506,7 +506,7 @@ namespace StorePlugin.Stores
                 InstalledVersion = entry.Version,
                 EntryInstalledFiles = installedFiles
             };
-            datastore!.Add(installedItem);
+            datastore.Add(installedItem);
             File.Delete(tempPath);
             AfterInstallEntry?.Invoke(entry, new ModuleShared.EventArgs<IStoreEntry>(entry));
 
@@ -555,7 +555,7 @@ namespace StorePlugin.Stores
                 }
             }
 
-            datastore!.Update(installedItem);
+            datastore.Update(installedItem);
             return Task.CompletedTask;
         }
 
