@@ -172,7 +172,7 @@ namespace StorePlugin.Stores
             return Task.FromResult(PaperHangarCategories);
         }
 
-        private async Task<List<IStoreEntry>> ConvertResultToEntries(HangarResult<HangarProject>? result, Dictionary<string, string>? filters = null, CancellationToken cancellationToken = default)
+        private async Task<List<IStoreEntry>> ConvertResultToEntries(HangarResult<HangarProject> result, Dictionary<string, string>? filters = null, CancellationToken cancellationToken = default)
         {
             var entries = new List<IStoreEntry>();
             var platform = filters?.GetValueOrDefault("Platform");
